@@ -34,7 +34,7 @@ internal sealed class WindowBar:Panel
    {
     if(window.WindowState==FormWindowState.Maximized)
     {
-     double ratio=(double)e.X/(double)Width;
+     double ratio=(double)e.X/Width;
      window.WindowState=FormWindowState.Normal;
      window.Location=new Point(Cursor.Position.X-(int)(window.Width*ratio),Cursor.Position.Y-20);
     }
